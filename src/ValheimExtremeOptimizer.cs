@@ -10,6 +10,63 @@ using UnityEngine;
 
 namespace ValheimOptimization
 {
+    // 插件入口：绑定配置并应用全部补丁
+    [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
+    public class OptimizationPlugin : BaseUnityPlugin
+    {
+        public const string PluginGUID = "valheim.extreme.optimizer";
+        public const string PluginName = "Valheim Extreme Optimizer";
+        public const string PluginVersion = "1.0.0";
+
+        public static BepInEx.Logging.ManualLogSource Log;
+        public static ConfigEntry<bool> FixPortalDesyncAndZeroZeroLoop;
+        public static ConfigEntry<bool> EnableRaftSyncThrottling;
+        public static ConfigEntry<float> RaftSyncCooldownSeconds;
+        public static ConfigEntry<bool> ShowNotification;
+
+        private void Awake()
+        {
+            Log = Logger;
+            FixPortalDesyncAndZeroZeroLoop = Config.Bind("1. 传送门", "FixPortalDesyncAndZeroZeroLoop", true, "传送门只与同标签、存活且未连接的传送门配对，拒绝已失效 ZDO 的连接，修复船载传送门断链");
+            EnableRaftSyncThrottling = Config.Bind("2. 大船同步", "EnableRaftSyncThrottling", true, "按 Peer 限制大船全量同步请求的响应频率");
+            RaftSyncCooldownSeconds = Config.Bind("2. 大船同步", "RaftSyncCooldownSeconds", 30f, "同一 Peer 两次全量同步之间的冷却秒数（最少 5 秒）");
+            ShowNotification = Config.Bind("3. 通知", "ShowNotification", true, "清理与自愈完成后在屏幕中央提示玩家");
+
+            Harmony harmony = new Harmony(PluginGUID);
+            harmony.PatchAll();
+
+            // 其他模组按名称查找，未安装则跳过对应补丁
+            Type elevator = AccessTools.TypeByName("OdinArchitect.Elevator");
+            if (elevator != null)
+            {
+                harmony.Patch(AccessTools.Method(elevator, "FixedUpdate"),
+                    finalizer: new HarmonyMethod(typeof(OdinArchitect_Elevator_Patch), nameof(OdinArchitect_Elevator_Patch.Finalizer)));
+            }
+            Type watcher = AccessTools.TypeByName("ZdoWatcher.ZdoWatchController");
+            if (watcher != null)
+            {
+                harmony.Patch(AccessTools.Method(watcher, "RequestAllSync", new Type[] { typeof(long), typeof(ZPackage) }),
+                    prefix: new HarmonyMethod(typeof(ZdoWatcher_RequestAllSync_Throttle_Patch), nameof(ZdoWatcher_RequestAllSync_Throttle_Patch.Prefix)));
+            }
+            Log.LogInfo($"[系统优化] {PluginName} {PluginVersion} 已加载，补丁全部应用（电梯模组: {(elevator != null ? "已接管" : "未安装")}，大船同步模组: {(watcher != null ? "已接管" : "未安装")}）。");
+        }
+
+        /// <summary>Unloads unused assets and runs a full garbage collection.</summary>
+        public static void TriggerDeepClean(string reason)
+        {
+            long before = GC.GetTotalMemory(false);
+            Resources.UnloadUnusedAssets();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            long after = GC.GetTotalMemory(true);
+            Log.LogInfo($"[系统优化-深度清理] ({reason}) 托管内存 {before / 1048576f:F1} MB -> {after / 1048576f:F1} MB");
+            if (ShowNotification.Value && Player.m_localPlayer != null)
+            {
+                Player.m_localPlayer.Message(MessageHud.MessageType.Center, $"<color=#00FFCC>【深度清理】托管内存 {before / 1048576f:F1} MB -> {after / 1048576f:F1} MB</color>");
+            }
+        }
+    }
+
     // 安全且幂等的传送门/床只保留网络层幽灵断链自愈（消除空转与死面板）
     // 且绝不拦截 RPC，杜绝目标跳转跨服网络消息双向互丢导致的 ZDOID.None 断链。
     [HarmonyPatch(typeof(Game))]
@@ -306,6 +363,48 @@ namespace ValheimOptimization
             }
 
             return count;
+        }
+    }
+
+    // 重叠物件清理：同一位置堆叠的同名建筑/宝箱只保留一个，其余经 ZDOMan 销毁（实例随之移除）。
+    internal static class StackedObjectCleaner
+    {
+        /// <summary>
+        /// Returns how many stacked copies near the player were destroyed, or 0 when the player or
+        /// any manager is missing.
+        /// </summary>
+        public static int CleanAllStackedDuplicates(bool notifyPlayer)
+        {
+            if (Player.m_localPlayer == null || ZDOMan.instance == null || ZNetScene.instance == null || ZoneSystem.instance == null)
+            {
+                return 0;
+            }
+
+            List<ZDO> nearbyZdos = new List<ZDO>();
+            ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(Player.m_localPlayer.transform.position), new SimulationDistance(1, 0, false), nearbyZdos, null);
+            var spots = new HashSet<(int, Vector3)>();
+            int removed = 0;
+            for (int i = 0; i < nearbyZdos.Count; i++)
+            {
+                ZDO zdo = nearbyZdos[i];
+                if (zdo == null || zdo.m_uid.IsNone() || !zdo.IsValid() || !zdo.Persistent) continue;
+                int prefabHash = zdo.GetPrefab();
+                if (prefabHash == 0 || prefabHash == -1 || ZNetScene.instance.GetPrefab(prefabHash) == null) continue;
+
+                // 同预制件、同位置的第一个保留，其余为重叠副本
+                if (!spots.Add((prefabHash, zdo.GetPosition())))
+                {
+                    ZDOMan.instance.DestroyZDO(zdo);
+                    removed++;
+                }
+            }
+
+            OptimizationPlugin.Log.LogInfo($"[系统优化-重叠清理] 已清理 {removed} 个重叠堆叠的重复建筑/宝箱。");
+            if (notifyPlayer && OptimizationPlugin.ShowNotification.Value)
+            {
+                Player.m_localPlayer.Message(MessageHud.MessageType.Center, $"<color=#00FFCC>【重叠清理】已清理 {removed} 个重叠的建筑/宝箱！</color>");
+            }
+            return removed;
         }
     }
 
