@@ -59,10 +59,11 @@ namespace ValheimOptimization
             GC.Collect();
             GC.WaitForPendingFinalizers();
             long after = GC.GetTotalMemory(true);
-            Log.LogInfo($"[系统优化-深度清理] ({reason}) 托管内存 {before / 1048576f:F1} MB -> {after / 1048576f:F1} MB");
+            string memory = $"托管内存 {before / 1048576f:F1} MB -> {after / 1048576f:F1} MB";
+            Log.LogInfo($"[系统优化-深度清理] ({reason}) {memory}");
             if (ShowNotification.Value && Player.m_localPlayer != null)
             {
-                Player.m_localPlayer.Message(MessageHud.MessageType.Center, $"<color=#00FFCC>【深度清理】托管内存 {before / 1048576f:F1} MB -> {after / 1048576f:F1} MB</color>");
+                Player.m_localPlayer.Message(MessageHud.MessageType.Center, $"<color=#00FFCC>【深度清理】{memory}</color>");
             }
         }
     }
