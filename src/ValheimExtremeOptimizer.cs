@@ -157,11 +157,11 @@ namespace ValheimOptimization
             if (zdo == null || zdo.m_uid.IsNone()) return;
 
             // A value of 0 means no ship or swivel parent.
-            int mbId = zdo.GetInt(GhostObjectHealer.MbParentIdHash, 0);
-            int swId = zdo.GetInt(GhostObjectHealer.SwivelParentIdHash, 0);
+            int mbParentId = zdo.GetInt(GhostObjectHealer.MbParentIdHash, 0);
+            int swivelParentId = zdo.GetInt(GhostObjectHealer.SwivelParentIdHash, 0);
             
             // 仅处理挂载在船体或旋转件上的传送门
-            if (mbId == 0 && swId == 0) return;
+            if (mbParentId == 0 && swivelParentId == 0) return;
 
             if (ZNet.instance != null && ZNet.instance.IsServer())
             {
@@ -260,13 +260,13 @@ namespace ValheimOptimization
             try
             {
                 // 1. 清理本地实例表中实例已销毁的残余条目
-                FieldInfo fiInsts = AccessTools.Field(typeof(ZNetScene), "m_instances");
-                if (fiInsts?.GetValue(ZNetScene.instance) is IDictionary instT)
+                FieldInfo instancesField = AccessTools.Field(typeof(ZNetScene), "m_instances");
+                if (instancesField?.GetValue(ZNetScene.instance) is IDictionary instances)
                 {
                     // Removal waits until enumeration ends, because changing a dictionary while
                     // looping over it throws.
                     var toRemove = new List<object>();
-                    foreach (DictionaryEntry dictEntry in instT)
+                    foreach (DictionaryEntry dictEntry in instances)
                     {
                         // A destroyed Unity object is not null as a reference, but it converts to
                         // false, so both cases count as dead.
@@ -295,7 +295,7 @@ namespace ValheimOptimization
                     }
                     for (int i = 0; i < toRemove.Count; i++)
                     {
-                        instT.Remove(toRemove[i]);
+                        instances.Remove(toRemove[i]);
                     }
                 }
 
