@@ -213,8 +213,8 @@ namespace ValheimOptimization
                 s_suppressedInvalidCount++;
                 float now = Time.time;
                 // Logs at most once per 15 seconds. The count covers every request blocked since
-                // the last log, including this one. A burst of 40 in quiet time is reported as one
-                // line of 40.
+                // the last log, including this one. After a quiet spell the first one is logged at
+                // once as 1, and the rest of its burst go into the next line.
                 if (now - s_lastSuppressedTime >= 15f)
                 {
                     OptimizationPlugin.Log.LogWarning($"[系统优化-ZDO保护] 安全拦截了 {s_suppressedInvalidCount} 个无预制件的空壳 ZDO 创建请求（防止刷屏与崩溃）。");
