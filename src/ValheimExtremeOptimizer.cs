@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Collections;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace ValheimOptimization

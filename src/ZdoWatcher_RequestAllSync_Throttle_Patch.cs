@@ -1,4 +1,3 @@
-using HarmonyLib;
 using System.Collections.Generic;
 using UnityEngine;
 
